@@ -12,6 +12,12 @@ namespace ClosedEFT.Tests
     {
         private const string Approved = " APPROVED - THANK YOU ";
 
+        // Month and day of the business day, which runs until 04:00, then "." and TransID 7.
+        private static string OrderID
+        {
+            get { return DateTime.Now.AddHours(-4).ToString("MMdd") + ".7"; }
+        }
+
         private static IClosedEFT Configure(string merchantID = "store-tests")
         {
             IClosedEFT eft = new MonerisESelectEFT();
@@ -68,8 +74,7 @@ namespace ClosedEFT.Tests
             Assert.Contains(Approved, eft.ResponseText);
             Assert.NotEqual("", eft.AuthCode);
             Assert.NotEqual("", eft.TraceNumber);
-            // Month and day of the business day, which runs until 04:00, then "." and TransID.
-            Assert.Equal(DateTime.Now.AddHours(-4).ToString("MMdd") + ".7", eft.AppTransID);
+            Assert.Equal(OrderID, eft.AppTransID);
             // Sent as "12.50" and read back from the receipt's amount.
             Assert.Equal(1250, eft.BaseAmount);
             Assert.Equal("4242424242424242", eft.AccountNumber);
@@ -119,6 +124,7 @@ namespace ClosedEFT.Tests
 
             Assert.True(eft.refund());
             Assert.Contains(Approved, eft.ResponseText);
+            Assert.Equal(OrderID, eft.AppTransID);
         }
 
         [Fact]
@@ -128,6 +134,7 @@ namespace ClosedEFT.Tests
 
             Assert.True(eft.auth());
             Assert.NotEqual("", eft.AuthCode);
+            Assert.Equal(OrderID, eft.AppTransID);
         }
 
         [Fact]
@@ -159,12 +166,15 @@ namespace ClosedEFT.Tests
             Assert.True(Fill(eft, "5454545454545454").refund());
 
             Assert.True(eft.batch());
-            Assert.Contains("V: \r\n", eft.ResponseText);
-            Assert.Contains("Purchase Count:\t1\r\n", eft.ResponseText);
-            Assert.Contains("Purchase Amount:\t12.50\r\n", eft.ResponseText);
-            Assert.Contains("Correction Count:\t1\r\n", eft.ResponseText);
-            Assert.Contains("M: \r\n", eft.ResponseText);
-            Assert.Contains("Refund Count:\t1\r\n", eft.ResponseText);
+            string[] cardTypes = eft.ResponseText.Split(new[] { "V: \r\n", "M: \r\n" }, StringSplitOptions.None);
+            Assert.Equal(3, cardTypes.Length);
+            Assert.Contains("Purchase Count:\t1\r\n", cardTypes[1]);
+            Assert.Contains("Purchase Amount:\t12.50\r\n", cardTypes[1]);
+            Assert.Contains("Refund Count:\t0\r\n", cardTypes[1]);
+            Assert.Contains("Correction Count:\t1\r\n", cardTypes[1]);
+            Assert.Contains("Purchase Count:\t0\r\n", cardTypes[2]);
+            Assert.Contains("Refund Count:\t1\r\n", cardTypes[2]);
+            Assert.Contains("Correction Count:\t0\r\n", cardTypes[2]);
         }
 
         [Fact]
@@ -174,6 +184,9 @@ namespace ClosedEFT.Tests
             eft.shutdown();
 
             Assert.False(eft.sale());
+            // The next initialize opens a new session.
+            Assert.True(eft.initialize());
+            Assert.Equal("Initialized! & Ready", eft.ResponseText);
         }
 
         [Fact]
