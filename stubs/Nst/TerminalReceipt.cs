@@ -57,7 +57,7 @@ namespace Nst
 
         private IEnumerable<TerminalReceipt> Counted(params string[] transTypes)
         {
-            return (ClosedBatch ?? new List<TerminalReceipt>()).Where(r => transTypes.Contains(r.TransType));
+            return ClosedBatch.Where(r => transTypes.Contains(r.TransType));
         }
 
         private IEnumerable<TerminalReceipt> Of(string cardType, params string[] transTypes)
