@@ -1,6 +1,7 @@
 // STAND-IN: not the outside terminal library Nst. It plays, in-process, the PIN pad and the
 // processor's host behind it, with only the members that src/MonerisESelectEFT.cs calls.
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Nst
@@ -130,7 +131,8 @@ namespace Nst
             {
                 TransType = transType,
                 OrderId = orderId,
-                Amount = amount,
+                // The pad reads the amount as dollars with a decimal point, and reports it so.
+                Amount = Convert.ToDecimal(amount, CultureInfo.InvariantCulture).ToString("F2", CultureInfo.InvariantCulture),
                 TipAmount = "0.00",
                 Ecom = ecom,
                 Lang = (language == Language.fr) ? "French" : "English",

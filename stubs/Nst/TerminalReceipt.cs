@@ -2,6 +2,7 @@
 // terminal answers with, with only the members that src/MonerisESelectEFT.cs reads.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Nst
@@ -67,7 +68,7 @@ namespace Nst
 
         private static string Total(IEnumerable<TerminalReceipt> receipts)
         {
-            return receipts.Sum(r => Convert.ToDecimal(r.Amount)).ToString("F2");
+            return receipts.Sum(r => Convert.ToDecimal(r.Amount, CultureInfo.InvariantCulture)).ToString("F2", CultureInfo.InvariantCulture);
         }
     }
 }
