@@ -87,7 +87,8 @@ namespace ClosedEFT
                 else
                     responseText = "Timed Out";
 
-                // Drops a signal from a late callback so it cannot satisfy the next wait.
+                // Drops a signal that came just after the wait timed out; checkTerminalReady drops
+                // a later one before the next command is sent.
                 reponseEvent.Reset();//re-block autoResetEvent
             }
             catch (Exception e)
@@ -105,8 +106,9 @@ namespace ClosedEFT
             try
             {
                 // Adds 0.5 before truncating to round to the nearest cent: "12.345" gives 1235.
-                // Unparsable or null text yields 0.
-                result = (int)(Convert.ToDouble(number) * 100 + 0.5);
+                // The terminal's text has a decimal point whatever the culture; unparsable or null
+                // text yields 0.
+                result = (int)(Convert.ToDouble(number, System.Globalization.CultureInfo.InvariantCulture) * 100 + 0.5);
             }
             catch (Exception)
             {
@@ -118,7 +120,7 @@ namespace ClosedEFT
 
         private string formatAmount(int number)
         {
-            return string.Format("{0:F2}", ((double)number) / 100.0);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", ((double)number) / 100.0);
         }
         private string formatNumber2(int number)
         {
@@ -182,6 +184,8 @@ namespace ClosedEFT
                     if (++timeout > (terminal.CommandTimeout * 2))
                         break;
                 }
+                // A receipt that came after an earlier wait timed out must not satisfy the next one.
+                reponseEvent.Reset();
                 result = isTerminalReady;
             }
             catch (Exception e)
@@ -437,7 +441,7 @@ namespace ClosedEFT
                 transTime = start.Hour * 10000 + start.Minute * 100 + start.Second;
                 String lang = "English";
                 string str = " TRANSACTION NOT COMPLETED ";
-                responseText = receipt.IsoCode + str + receipt.ResponseCode + " " + lang;
+                responseText += receipt.IsoCode + str + receipt.ResponseCode + " " + lang;
             }
             else
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Nst;
 using Xunit;
 
@@ -80,6 +81,23 @@ namespace ClosedEFT.Tests
             Assert.Equal("4242424242424242", eft.AccountNumber);
             Assert.Equal(EFTBase.ACCTYPE_CREDIT, eft.AccountType);
             Assert.Equal(Convert.ToInt32(DateTime.Now.ToString("yyyyMMdd")), eft.TransDate);
+        }
+
+        [Fact]
+        public void Sale_UnderACommaDecimalCulture_KeepsTheAmount()
+        {
+            IClosedEFT eft = Fill(Open());
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Assert.True(eft.sale());
+                Assert.Equal(1250, eft.BaseAmount);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
