@@ -476,13 +476,13 @@ namespace ClosedEFT
                 responseCode = receipt.ResponseCode;
                 accountType = parseAccountType(receipt.AccountType);
                 accountNumber = receipt.Pan;
-                // Short card numbers are padded to 16 characters. For accountType 0 (credit, or
+                // Short card numbers are padded to 16 characters. For ACCTYPE_CREDIT (credit, or
                 // any unmapped type) the last four digits are kept and X's go just before them:
                 // "1234567890123" becomes "123456789XXX0123". Other types are padded with X on the
                 // right.
                 if (accountNumber.Length < 16)
                 {
-                    if (accountType == 0)
+                    if (accountType == ACCTYPE_CREDIT)
                     {
                         // Under four digits, middle turns negative and Substring throws, which the
                         // caller's catch reports.
