@@ -120,7 +120,7 @@ namespace ClosedEFT
 
         private string formatAmount(int number)
         {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", ((double)number) / 100.0);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", number / 100.0);
         }
         private string formatNumber2(int number)
         {
@@ -439,9 +439,7 @@ namespace ClosedEFT
                 DateTime start = DateTime.Now;
                 transDate = start.Year * 10000 + start.Month * 100 + start.Day;
                 transTime = start.Hour * 10000 + start.Minute * 100 + start.Second;
-                String lang = "English";
-                string str = " TRANSACTION NOT COMPLETED ";
-                responseText += receipt.IsoCode + str + receipt.ResponseCode + " " + lang;
+                responseText += receipt.IsoCode + " TRANSACTION NOT COMPLETED " + receipt.ResponseCode + " English";
             }
             else
             {
@@ -488,10 +486,7 @@ namespace ClosedEFT
                         // caller's catch reports.
                         int end = (accountNumber.Length < 4) ? (accountNumber.Length / 2) : 4;
                         int middle = accountNumber.Length - 4;
-                        int begin = 0;
-                        int endBegin = middle;
-                        int numPad = 16 - accountNumber.Length;
-                        accountNumber = accountNumber.Substring(begin, middle) + "".PadRight(numPad, 'X') + accountNumber.Substring(endBegin, end);
+                        accountNumber = accountNumber.Substring(0, middle) + "".PadRight(16 - accountNumber.Length, 'X') + accountNumber.Substring(middle, end);
                     }
                     else
                     {
