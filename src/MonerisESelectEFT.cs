@@ -9,12 +9,12 @@ namespace ClosedEFT
 {
     /// <summary>
     /// Drives one terminal through the Nst library. Each operation waits for the ready flag, sends
-    /// one command, then blocks on reponseEvent until a receipt callback fills the response fields.
+    /// one command, then blocks on responseEvent until a receipt callback fills the response fields.
     /// </summary>
     public class MonerisESelectEFT : EFTBase
     {
         private Terminal terminal;
-        private AutoResetEvent reponseEvent = new AutoResetEvent(false);
+        private AutoResetEvent responseEvent = new AutoResetEvent(false);
         private bool responseResult = false;
 
         public override bool initialize()
@@ -82,14 +82,14 @@ namespace ClosedEFT
             {
                 // The wait is twice the command timeout so the terminal's own timeout fires and
                 // reports first.
-                if (reponseEvent.WaitOne(new TimeSpan(0, 0, terminal.CommandTimeout * 2), false))//wait for autoreset event.
+                if (responseEvent.WaitOne(new TimeSpan(0, 0, terminal.CommandTimeout * 2), false))//wait for autoreset event.
                     result = responseResult;
                 else
                     responseText = "Timed Out";
 
                 // Drops a signal that came just after the wait timed out; checkTerminalReady drops
                 // a later one before the next command is sent.
-                reponseEvent.Reset();//re-block autoResetEvent
+                responseEvent.Reset();//re-block autoResetEvent
             }
             catch (Exception e)
             {
@@ -185,7 +185,7 @@ namespace ClosedEFT
                         break;
                 }
                 // A receipt that came after an earlier wait timed out must not satisfy the next one.
-                reponseEvent.Reset();
+                responseEvent.Reset();
                 result = isTerminalReady;
             }
             catch (Exception e)
@@ -370,7 +370,7 @@ namespace ClosedEFT
             {
                 responseText = "Initialized!";
             }
-            reponseEvent.Set();
+            responseEvent.Set();
         }
 
         private void receipt_Ready_BatchClose(TerminalReceipt receipt)
@@ -412,7 +412,7 @@ namespace ClosedEFT
                     responseText = strReport.ToString();
                 }
             }
-            reponseEvent.Set();
+            responseEvent.Set();
         }
 
         private void receipt_Ready_Transaction(TerminalReceipt receipt)
@@ -526,7 +526,7 @@ namespace ClosedEFT
                     responseText = receipt.IsoCode + str + receipt.ResponseCode + " " + lang;
                 }
             }
-            reponseEvent.Set();
+            responseEvent.Set();
         }
         #endregion
 
